@@ -112,7 +112,7 @@ namespace RalnoTix
                     Registry.SetValue(keyName, kusariPathKeyName, kusariPath, RegistryValueKind.String);
                     Registry.SetValue(keyName, kusariArgsKeyName, arg, RegistryValueKind.String);
                 }
-                else if (Registry.GetValue(keyName, kusariPathKeyName, "") != null)
+                else if (Registry.GetValue(keyName, kusariPathKeyName, null) != null)
                 {
                     kusariPath = (String)(Registry.GetValue(keyName, kusariPathKeyName, ""));
                     arg = (String)(Registry.GetValue(keyName, kusariArgsKeyName, ""));
@@ -124,6 +124,7 @@ namespace RalnoTix
                     {
                         kusariFile = "\"" + strAppDir + "\\naglmd.ctl\"";
                         kusariLog = "\"" + strAppDir + "\\naglmdlog.txt\"";
+                        arg = kusariFileOption + " " + kusariFile + " " + kusariLogOption + " " + kusariLog;
                     }
                     else
                     {
@@ -197,7 +198,7 @@ namespace RalnoTix
 
         public void startLicenceServer(string args)
         {
-            naglmdProcess.StartInfo.FileName = kusariPath;
+            naglmdProcess.StartInfo.FileName = kusariPath.Trim('"');
             naglmdProcess.StartInfo.Arguments = args;
             naglmdProcess.Start();
             if (naglmdProcess.HasExited)

@@ -139,6 +139,28 @@ namespace RalnoTix.Tests
         }
 
         [Fact]
+        public void StartWithNothingRememberedUsesTheFilesBesideTheService()
+        {
+            using (var service = new Service())
+            {
+                File.WriteAllText(Path.Combine(service.Dir, "naglmd.ctl"), "");
+                service.Start("");
+                Assert.True(Service.Wait(() => service.Read("naglmdlog.txt").Contains("naglmd.ctl")));
+                Assert.True(Service.Wait(() => service.Events.Contains(Started)));
+            }
+        }
+
+        [Fact]
+        public void StartWithNothingRememberedNeedsTheConfigurationBesideTheService()
+        {
+            using (var service = new Service())
+            {
+                Assert.True(service.Start("").WaitForExit(20000));
+                Assert.Contains("?Server configuration file (naglmd.ctl) does not exist.", service.Events);
+            }
+        }
+
+        [Fact]
         public void InstallerInstallsTheServiceUnderItsOwnName()
         {
             using (var service = new Service())
