@@ -40,6 +40,9 @@ namespace RalnoTix.Tests
 
         public static void Stop(Process service)
         {
+            // mono-service catches SIGTERM (bit 14 of SigCgt) only after OnStart has returned.
+            Assert.True(Wait(() => (Convert.ToUInt64(File.ReadLines($"/proc/{service.Id}/status")
+                .First(line => line.StartsWith("SigCgt:")).Substring(7).Trim(), 16) & 0x4000) != 0));
             Run("kill", "-TERM " + service.Id);
             Assert.True(service.WaitForExit(20000));
         }
