@@ -173,7 +173,7 @@ namespace RalnoTix
         {
             try
             {
-                if (!naglmdProcess.HasExited)
+                if (!stopService && !naglmdProcess.HasExited)
                 {
                     naglmdProcess.Kill();
                     ZENTARALog1.WriteEntry("ZENTARA Kusari licence server (naglmd) has stopped.", EventLogEntryType.Information);

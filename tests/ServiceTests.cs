@@ -45,6 +45,15 @@ namespace RalnoTix.Tests
                 .First(line => line.StartsWith("SigCgt:")).Substring(7).Trim(), 16) & 0x4000) != 0));
             Run("kill", "-TERM " + service.Id);
             Assert.True(service.WaitForExit(20000));
+            Assert.Equal(0, service.ExitCode);
+        }
+
+        // mono-service keeps a service that has stopped itself until it is killed.
+        public void StopsWith(string error, string args)
+        {
+            var service = Start(args);
+            Assert.True(Wait(() => Events.Contains(error)));
+            Stop(service);
         }
 
         public static int Run(string file, string args, string dir = "")
@@ -128,16 +137,12 @@ namespace RalnoTix.Tests
         {
             using (var service = new Service())
             {
-                Assert.True(service.Start("A.ctl").WaitForExit(20000));
-                Assert.Contains("?Kusari start arguments are incorrect or missing, please check.", service.Events);
-
-                Assert.True(service.Start("-kusaripath missing/naglmd.exe -file A.ctl -log A.log").WaitForExit(20000));
-                Assert.Contains(". Please check the path. missing/naglmd.exe", service.Events);
+                service.StopsWith("?Kusari start arguments are incorrect or missing, please check.", "A.ctl");
+                service.StopsWith(". Please check the path. missing/naglmd.exe", "-kusaripath missing/naglmd.exe -file A.ctl -log A.log");
 
                 service.Start($"-kusaripath {service.StandIn} -file A.ctl -log A.log");
                 Assert.True(Service.Wait(() => service.Events.Contains(Started)));
-                Assert.True(service.Start($"-kusaripath {service.StandIn} -file B.ctl -log B.log").WaitForExit(20000));
-                Assert.Contains("?Licence server (naglmd) is already running.", service.Events);
+                service.StopsWith("?Licence server (naglmd) is already running.", $"-kusaripath {service.StandIn} -file B.ctl -log B.log");
             }
         }
 
@@ -158,8 +163,7 @@ namespace RalnoTix.Tests
         {
             using (var service = new Service())
             {
-                Assert.True(service.Start("").WaitForExit(20000));
-                Assert.Contains("?Server configuration file (naglmd.ctl) does not exist.", service.Events);
+                service.StopsWith("?Server configuration file (naglmd.ctl) does not exist.", "");
             }
         }
 
