@@ -107,7 +107,7 @@ namespace RalnoTix
                         }
                     }
                     arg = String.Join(" ", tempArgs);
-                    if (String.IsNullOrEmpty(arg))
+                    if (String.IsNullOrWhiteSpace(arg))
                         throw new ArgumentNullException();
                     Registry.SetValue(keyName, kusariPathKeyName, kusariPath, RegistryValueKind.String);
                     Registry.SetValue(keyName, kusariArgsKeyName, arg, RegistryValueKind.String);
@@ -142,7 +142,7 @@ namespace RalnoTix
                     stopService = true;
                 }
             }
-            catch (ArgumentNullException)
+            catch (Exception e) when (e is ArgumentNullException || e is IndexOutOfRangeException)
             {
                 ZENTARALog1.WriteEntry("?Kusari start arguments are incorrect or missing, please check.", EventLogEntryType.Error);
                 stopService = true;
@@ -157,6 +157,11 @@ namespace RalnoTix
                 else if (we.NativeErrorCode == ERROR_ACCESS_DENIED)
                 {
                     ZENTARALog1.WriteEntry("?" + we.Message + ". You do not have permission to access this file. " + kusariPath, EventLogEntryType.Error);
+                    stopService = true;
+                }
+                else
+                {
+                    ZENTARALog1.WriteEntry("?" + we.Message + ". " + kusariPath, EventLogEntryType.Error);
                     stopService = true;
                 }
             }
