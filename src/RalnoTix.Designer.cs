@@ -22,7 +22,7 @@ namespace RalnoTix
         private const string kusariFileKeyName = "KusariFile";
         private const string kusariLogKeyName = "KusariLog";
         private const string kusariArgsKeyName = "KusariArgs";
-        private const string kusariPathOption = (@"-kusaripath");
+        private const string kusariPathOption = "-kusaripath";
         private const string kusariFileOption = "-file";
         private const string kusariLogOption = "-log";
         private const string kusariServiceOption = " /SERVICE";
